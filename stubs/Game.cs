@@ -139,7 +139,6 @@ public class Terminal : MonoBehaviour
     {
         var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (words.Length > 0 && Commands.TryGetValue(words[0], out var run)) run(words[1..], this);
-        else AddString("Unknown command: " + line);
     }
 }
 
