@@ -149,8 +149,8 @@ namespace BepInEx.Configuration
             foreach (var line in File.ReadAllLines(path).Select(line => line.Trim()))
             {
                 if (line.StartsWith('[') && line.EndsWith(']')) section = line[1..^1];
-                else if (!line.StartsWith('#') && line.Contains('='))
-                    inFile[(section, line[..line.IndexOf('=')].Trim())] = line[(line.IndexOf('=') + 1)..].Trim();
+                else if (!line.StartsWith('#') && line.Split('=', 2) is [var key, var value])
+                    inFile[(section, key.Trim())] = value.Trim();
             }
         }
 

@@ -94,8 +94,8 @@ namespace Jotunn.Managers
         /// <summary>One of the game's categories by its name, else a new one numbered after them, the same for the same name.</summary>
         public Piece.PieceCategory AddPieceCategory(string name)
         {
-            if (Enum.IsDefined(typeof(Piece.PieceCategory), name) && Enum.Parse<Piece.PieceCategory>(name) < Piece.PieceCategory.Max)
-                return Enum.Parse<Piece.PieceCategory>(name);
+            if (Enum.IsDefined(typeof(Piece.PieceCategory), name) && Enum.Parse<Piece.PieceCategory>(name) is var own && own < Piece.PieceCategory.Max)
+                return own;
             if (!PieceCategories.TryGetValue(name, out var category))
                 PieceCategories[name] = category = Piece.PieceCategory.Max + PieceCategories.Count;
             return category;
