@@ -285,21 +285,21 @@ public class Plugin : BaseUnityPlugin
             // moved; recording again would store the mod tab as its original place.
             if (!Original.TryGetValue(piece, out var category)) Original[piece] = category = piece.m_category;
             if (!OriginalUsage.TryGetValue(piece, out var usage)) OriginalUsage[piece] = usage = piece.m_usage;
-            string mod = null;
+            string tab = null;
             if (sortOn.Value)
             {
                 // A manual placement wins over the detected mod, and also moves pieces whose mod
                 // can't be told.
-                if (extras.TryGetValue(prefab.name, out var named)) mod = named;
+                if (extras.TryGetValue(prefab.name, out var named)) tab = named;
                 else
                 {
                     var source = SourceOf(prefab, jotunnPieces);
                     if (source == null) unsure.Add(prefab.name);
                     // Jotunn's own pieces keep their place.
-                    else if (source.GUID != Jotunn.Main.ModGuid) mod = TabFor(source);
+                    else if (source.GUID != Jotunn.Main.ModGuid) tab = TabFor(source);
                 }
             }
-            if (mod == null)
+            if (tab == null)
             {
                 // Unsorted pieces get back what they had when first seen, which undoes an earlier
                 // sort after a mod is left alone or sorting is turned off.
@@ -308,12 +308,12 @@ public class Plugin : BaseUnityPlugin
             }
             else
             {
-                piece.m_category = Category(mod);
+                piece.m_category = Category(tab);
                 // Usage tags are cleared on moved pieces; their first tags are kept in
                 // OriginalUsage to be put back.
                 piece.m_usage = 0;
-                tabPieces.TryGetValue(mod, out var before);
-                tabPieces[mod] = before + 1;
+                tabPieces.TryGetValue(tab, out var before);
+                tabPieces[tab] = before + 1;
             }
         }
         var summary = tabPieces.Count == 0 ? "no mod pieces moved"
