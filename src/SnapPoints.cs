@@ -20,7 +20,7 @@ namespace PotatoHammer
         private const string Section = "3 - Snap points";
 
         private static ConfigEntry<bool> on, automatic, plainNames;
-        private static ConfigEntry<int> fewest;
+        private static ConfigEntry<int> upTo;
         private static ConfigEntry<KeyboardShortcut> key;
         private static ConfigEntry<string> chosen, refused;
 
@@ -42,7 +42,7 @@ namespace PotatoHammer
                 "Mods' pieces with only one or two snap points of their own get them without asking. Pieces with none (usually decorations meant to go anywhere) and the game's own pieces only get them when you pick them.");
             plainNames = config.Bind(Section, "Plain snap point names", true,
                 "When you pick a snap point while building, name it by where it sits on the piece (Top front left corner, Bottom back edge, Left centre) instead of the name its mod gave it (_snappoint (5), Left 1).");
-            fewest = config.Bind(Section, "Automatic up to", 2,
+            upTo = config.Bind(Section, "Automatic up to", 2,
                 new ConfigDescription("Mods' pieces with at least one and at most this many snap points of their own get them automatically.",
                     new AcceptableValueRange<int>(1, 8)));
             key = config.Bind(Section, "Pick key", new KeyboardShortcut(KeyCode.K, KeyCode.LeftControl),
@@ -56,7 +56,7 @@ namespace PotatoHammer
             // Clearing the cache first matters: otherwise RefreshAll would reuse answers worked
             // out under the old setting.
             automatic.SettingChanged += (_, __) => { Automatic.Clear(); RefreshAll(); };
-            fewest.SettingChanged += (_, __) => { Automatic.Clear(); RefreshAll(); };
+            upTo.SettingChanged += (_, __) => { Automatic.Clear(); RefreshAll(); };
 
             try
             {
@@ -110,7 +110,7 @@ namespace PotatoHammer
             {
                 int own = Own(source.transform).Count;
                 // A piece with zero own snap points never qualifies, whatever the limit.
-                yes = own >= 1 && own <= fewest.Value;
+                yes = own >= 1 && own <= upTo.Value;
             }
             Automatic[prefab] = yes;
             if (yes) Plugin.Log.LogInfo("Snap points added to " + prefab + " automatically (it had only a few of its own).");
