@@ -356,7 +356,7 @@ namespace PotatoHammer
         private static class SnapMessage
         {
             private static readonly AccessTools.FieldRef<Player, int> Manual = AccessTools.FieldRefAccess<Player, int>("m_manualSnapPoint");
-            private static readonly AccessTools.FieldRef<Player, List<Transform>> Ghost = AccessTools.FieldRefAccess<Player, List<Transform>>("m_tempSnapPoints1");
+            private static readonly AccessTools.FieldRef<Player, List<Transform>> GhostPoints = AccessTools.FieldRefAccess<Player, List<Transform>>("m_tempSnapPoints1");
             private static readonly AccessTools.FieldRef<Player, GameObject> Placement = AccessTools.FieldRefAccess<Player, GameObject>("m_placementGhost");
 
             private static void Prefix(Player __instance, ref string msg)
@@ -365,7 +365,7 @@ namespace PotatoHammer
                 {
                     if (plainNames == null || !plainNames.Value || msg == null || !msg.StartsWith("$msg_snapping ")) return;
                     int index = Manual(__instance);
-                    List<Transform> points = Ghost(__instance);
+                    List<Transform> points = GhostPoints(__instance);
                     GameObject ghost = Placement(__instance);
                     // Any index or list the game isn't using right now leaves the message
                     // untouched.
